@@ -29,15 +29,14 @@ namespace IXLANO
                 image1.ColorFuzz = new Percentage(80);
                 using (MagickImage image2 = new MagickImage(targetPng))
                 {
-                    using (MagickImage image3 = new MagickImage())
+                    CompareSettings settings = new CompareSettings(ErrorMetric.Undefined);
+                    image1.Settings.StrokeColor = new MagickColor(ColorString_Stroke);
+                    settings.LowlightColor = new MagickColor(ColorString_LowLight);
+                    settings.HighlightColor = new MagickColor(ColorString_Highlight);
+                    double metric;
+                    using (IMagickImage<byte> image3 = image1.Compare(image2, settings, out metric))
                     {
 
-                        image1.StrokeColor = new MagickColor(ColorString_Stroke);
-                        image1.SetLowlightColor(new MagickColor(ColorString_LowLight));
-                        image1.SetHighlightColor(new MagickColor(ColorString_Highlight));
-
-
-                        double metric = image1.Compare(image2, ErrorMetric.Undefined, image3);
 
                         string tempName = System.IO.Path.GetTempFileName().Replace(".tmp", ".png");
                         image3.Write(tempName);
@@ -56,15 +55,14 @@ namespace IXLANO
                 image1.ColorFuzz = new Percentage(80);
                 using (MagickImage image2 = new MagickImage(targetPng))
                 {
-                    using (MagickImage image3 = new MagickImage())
+                    CompareSettings settings = new CompareSettings(ErrorMetric.Undefined);
+                    image1.Settings.StrokeColor = new MagickColor(ColorString_Stroke);
+                    settings.LowlightColor = new MagickColor(ColorString_LowLight);
+                    settings.HighlightColor = new MagickColor(ColorString_Highlight);
+                    double metric;
+                    using (IMagickImage<byte> image3 = image1.Compare(image2, settings, out metric))
                     {
 
-                        image1.StrokeColor = new MagickColor(ColorString_Stroke);
-                        image1.SetLowlightColor(new MagickColor(ColorString_LowLight));
-                        image1.SetHighlightColor(new MagickColor(ColorString_Highlight));
-
-
-                        double metric = image1.Compare(image2, ErrorMetric.Undefined, image3);
 
                         string tempName = System.IO.Path.GetTempFileName().Replace(".tmp", ".png");
                         image3.Write(tempName);
