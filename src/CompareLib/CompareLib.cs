@@ -94,12 +94,12 @@ namespace IXLANO
             List<System.Windows.Rect> list = new List<System.Windows.Rect>();
             Mat src = new Mat(targetImage, ImreadModes.Grayscale);
             Mat original = new Mat(targetImage, ImreadModes.Color);
-            Mat test = new Mat();
+            Mat blurred = new Mat();
 
-            OpenCvSharp.Cv2.GaussianBlur(src, test, new OpenCvSharp.Size(9, 9), 0, 0, BorderTypes.Reflect101);
+            OpenCvSharp.Cv2.GaussianBlur(src, blurred, new OpenCvSharp.Size(9, 9), 0, 0, BorderTypes.Reflect101);
             
             Mat cannyOutput = new Mat();
-            OpenCvSharp.Cv2.Canny(test, cannyOutput, 20, 135, 3, false);
+            OpenCvSharp.Cv2.Canny(blurred, cannyOutput, 20, 135, 3, false);
 
             OpenCvSharp.Point[][] contours;
             HierarchyIndex[] hierachy;
@@ -108,20 +108,20 @@ namespace IXLANO
                 RetrievalModes.Tree, ContourApproximationModes.ApproxTC89KCOS);
 
             Console.WriteLine(string.Format("contours={0}", contours.Length));
-            List<Rect> rectList0 = new List<Rect>();
+            List<Rect> contourRects = new List<Rect>();
             foreach (var contour in contours)
             {
                 if (contour.Length > 5)
-                    rectList0.Add(Cv2.BoundingRect(contour));
+                    contourRects.Add(Cv2.BoundingRect(contour));
             }
 
             List<Rect> rectList = new List<Rect>();
            
-            for(int i=0; i< rectList0.Count; i++)
+            for(int i=0; i< contourRects.Count; i++)
             {
-                if (CheckInBound(rectList0[i], rectList0))
+                if (CheckInBound(contourRects[i], contourRects))
                 {
-                    rectList.Add(rectList0[i]);
+                    rectList.Add(contourRects[i]);
                 }
             }
 
